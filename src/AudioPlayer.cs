@@ -118,8 +118,7 @@ namespace MicAudioTest
         {
             try
             {
-                // If StartOutput fails its cleanup only reaches the tap, which is not disposable,
-                // so the file reader is not closed on that path.
+                // Stop disposes the tap, which closes the file reader, also when StartOutput fails.
                 var tap = new WaveformTapProvider(new AudioFileReader(path));
                 tap.SamplesRead += (samples, peak, rms) => DataAvailable?.Invoke(samples, peak, rms);
                 return StartOutput(tap);
@@ -209,6 +208,12 @@ namespace MicAudioTest
         /// </summary>
         private void OnStopped(object sender, StoppedEventArgs e)
         {
+            // A natural end closes the current source, such as the file reader of PlayFile, at
+            // once; a later Stop disposes it again harmlessly.
+            if (sender == _waveOut && _currentProvider is IDisposable source)
+            {
+                try { source.Dispose(); } catch { }
+            }
             var handler = PlaybackEnded;
             if (handler != null)
             {

@@ -6,7 +6,7 @@ namespace MicAudioTest
     /// <summary>
     /// Pass-through tap: reports a copy of every buffer read from the source together with its peak.
     /// </summary>
-    public class WaveformTapProvider : ISampleProvider
+    public class WaveformTapProvider : ISampleProvider, IDisposable
     {
         private readonly ISampleProvider _source;
 
@@ -41,6 +41,12 @@ namespace MicAudioTest
                 SamplesRead(copy, peak, 0f);
             }
             return read;
+        }
+
+        /// <summary>Disposes the source if it is disposable, such as the file reader of PlayFile.</summary>
+        public void Dispose()
+        {
+            (_source as IDisposable)?.Dispose();
         }
     }
 }
