@@ -738,6 +738,7 @@ namespace MicAudioTest
                 // With no output device at all, the speaker is marked as failed without asking,
                 // and the test moves on to the microphone.
                 _speakerOk = false; ProgFull.Value = 40;
+                TxtSpeakerResult.Text = "扬声器：❌ 异常 — 未听到测试语音";
                 DoMicTest();
                 return;
             }
