@@ -168,6 +168,14 @@ namespace MicAudioTest
                     TxtMicStatus.Foreground = new SolidColorBrush(Color.FromRgb(0x2F, 0x9B, 0xFF));
                     TxtRecInfo.Text = "切换设备后已重新开始录音";
                 }
+                else
+                {
+                    BtnRecord.Content = "🎤 开始录音";
+                    ResetVolumeDisplay();
+                    TxtMicStatus.Text = "● 无法打开麦克风";
+                    TxtMicStatus.Foreground = new SolidColorBrush(Color.FromRgb(0xE0, 0x5A, 0x5A));
+                    TxtRecInfo.Text = "暂无录音";
+                }
                 SetRecClipUi(false);
             }
         }
