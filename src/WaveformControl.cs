@@ -116,6 +116,7 @@ namespace MicAudioTest
                 SolidColorBrush sb = ctrl._bgBrush as SolidColorBrush;
                 // A frozen brush cannot be changed from outside after it is captured here.
                 if (sb != null && !sb.IsFrozen) sb.Freeze();
+                ctrl.InvalidateVisual();
             }
         }
 
