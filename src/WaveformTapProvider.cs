@@ -25,7 +25,8 @@ namespace MicAudioTest
         public int Read(float[] buffer, int offset, int count)
         {
             int read = _source.Read(buffer, offset, count);
-            if (read > 0 && SamplesRead != null)
+            var handler = SamplesRead;
+            if (read > 0 && handler != null)
             {
                 float peak = 0f;
                 for (int i = 0; i < read; i++)
@@ -38,7 +39,7 @@ namespace MicAudioTest
                 var copy = new float[read];
                 for (int i = 0; i < read; i++) copy[i] = buffer[offset + i];
                 // The third argument is always 0; no RMS is computed here.
-                SamplesRead(copy, peak, 0f);
+                handler(copy, peak, 0f);
             }
             return read;
         }
