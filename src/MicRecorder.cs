@@ -193,8 +193,10 @@ namespace MicAudioTest
         {
             if (_detached) return;        // 主动 Stop 后设备正常停不该冒出此事件
             _detached = true;             // 之后排队的回调不再转发
-            // This runs on the audio thread. The capture is not disposed here, only dropped.
+            // The device has already stopped, so the capture is released here.
+            var lost = _capture;
             _capture = null;              // 设备已停，立即摘钩
+            try { lost?.Dispose(); } catch { }
             var h = DeviceLost;
             if (h != null)
             {

@@ -78,6 +78,10 @@ namespace MicAudioTest
         {
             // Already started: the existing rate and device are kept.
             if (_running) return true;
+            // Release a device left by an earlier run or a lost device, so that the next Stop or
+            // Dispose releases the new one.
+            Dispose();
+            _disposed = false;
 
             foreach (int sampleRate in SampleRates)
             {
@@ -88,7 +92,7 @@ namespace MicAudioTest
                 }
             }
 
-            // Once the whole chain fails, this instance is disposed and cannot be restarted.
+            // Once the whole chain fails, this instance is disposed; a later Start tries again.
             Dispose();
             return false;
         }
