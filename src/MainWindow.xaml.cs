@@ -951,7 +951,7 @@ namespace MicAudioTest
         /// </summary>
         internal string TestReport()
         {
-            var sb = new System.Text.StringBuilder();
+            var sb = new StringBuilder();
             sb.AppendLine("recording=" + (_recorder != null && _recorder.IsRecording));
             sb.AppendLine("hasData=" + (_recorder != null && _recorder.HasData));
             sb.AppendLine("bytes=" + (_recorder != null ? _recorder.ByteLength : 0));

@@ -295,8 +295,8 @@ namespace MicAudioTest
                 // SignalGenerator never runs out, so the control is expected to still be Playing
                 // at 1.2 s.
                 var cs = new CountingProvider(new SignalGenerator(44100, 1) { Gain = 0.25, Frequency = 440, Type = SignalGeneratorType.Sin });
-                bool stopped = false; long stopMs = -1; Exception stopEx2 = null;
-                oSig.PlaybackStopped += (o, e) => { stopped = true; stopMs = t1.ElapsedMilliseconds; stopEx2 = (e == null) ? null : e.Exception; };
+                bool stopped = false; long stopMs = -1; Exception stopEx = null;
+                oSig.PlaybackStopped += (o, e) => { stopped = true; stopMs = t1.ElapsedMilliseconds; stopEx = (e == null) ? null : e.Exception; };
                 oSig.Init(cs, false);
                 oSig.Play();
                 while (t1.Elapsed.TotalMilliseconds < 1200)
@@ -305,7 +305,7 @@ namespace MicAudioTest
                     System.Threading.Thread.Sleep(100);
                 }
                 sb.AppendLine(string.Format("  1.2 秒后 State={0} ReadCalls={1} TotalSamples={2} stopped={3}@{4}ms ex={5}",
-                    oSig.PlaybackState, cs.ReadCalls, cs.TotalSamples, stopped, stopMs, stopEx2 == null ? "无" : stopEx2.GetType().Name + ":" + stopEx2.Message));
+                    oSig.PlaybackState, cs.ReadCalls, cs.TotalSamples, stopped, stopMs, stopEx == null ? "无" : stopEx.GetType().Name + ":" + stopEx.Message));
                 try { oSig.Stop(); } catch { }
             }
 
@@ -317,16 +317,16 @@ namespace MicAudioTest
         }
 
         /// <summary>计数包装：记录下游 Read 被调了几次、每次返回多少样本、最后异常。</summary>
-        private sealed class CountingProvider : NAudio.Wave.ISampleProvider
+        private sealed class CountingProvider : ISampleProvider
         {
-            private readonly NAudio.Wave.ISampleProvider _src;
+            private readonly ISampleProvider _src;
             public int ReadCalls;
             public int LastRead = -1;
             public long TotalSamples;
             public Exception LastError;
-            public System.Type BufferType;
-            public CountingProvider(NAudio.Wave.ISampleProvider src) { _src = src; WaveFormat = src.WaveFormat; }
-            public NAudio.Wave.WaveFormat WaveFormat { get; }
+            public Type BufferType;
+            public CountingProvider(ISampleProvider src) { _src = src; WaveFormat = src.WaveFormat; }
+            public WaveFormat WaveFormat { get; }
             public int Read(float[] buffer, int offset, int count)
             {
                 ReadCalls++;

@@ -220,8 +220,7 @@ namespace MicAudioTest
         private static string[] Split(string s)
         {
             // CRLF becomes LF first, so a split on '\n' alone leaves no trailing '\r' on any line.
-            string[] p = (s ?? "").Replace("\r\n", "\n").Split(new char[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
-            return p;
+            return (s ?? "").Replace("\r\n", "\n").Split(new char[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
         }
 
         private static string ReadField(MainWindow win, string key)
