@@ -779,8 +779,8 @@ namespace MicAudioTest
                 TxtFullStep.Text = "步骤 2/3：请对着麦克风正常说话 3 秒，正在录音分析…";
                 ProgFull.Value = 55;
 
-                // Reset before capture starts, because the max-hold above would otherwise carry
-                // over levels from an earlier recording.
+                // Reset before capture starts, because the max-hold in OnMicDataFullTest would
+                // otherwise carry over levels from an earlier recording.
                 _curPeak = _curRms = 0;
                 _fullCapture = new MicrophoneCapture();
                 _fullCapture.DataAvailable += OnMicDataFullTest;
